@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
@@ -18,5 +19,14 @@ public class UninstallTests {
             Assert.Null(Registry.CurrentUser.OpenSubKey(Verb(".rvt")));
             Assert.NotNull(Registry.CurrentUser.OpenSubKey(Verb(".rfa") + @"\command"));
         } finally { Registry.CurrentUser.DeleteSubKeyTree(Verb(".rfa"), false); }
+    }
+
+    [Fact]
+    public void SetupUnpacksExactlyTheOwnedFiles() {
+        Type setup = Assembly.Load("Setup").GetType("Setup");
+        string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        setup.GetMethod("Extract", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { target });
+        string[] owned = (string[])setup.GetField("OwnedFiles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.Equal(owned.OrderBy(name => name), Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name));
     }
 }

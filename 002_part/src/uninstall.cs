@@ -22,6 +22,12 @@ internal class Setup {
     [DllImport("shell32.dll")] private static extern void SHChangeNotify(uint ev, uint flags, IntPtr one, IntPtr two);
     [STAThread] private static int Main(string[] args) {
         System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        // Setup.exe is this file built with the payload: it installs instead. Only the desktop
+        // shortcut is asked about; the Start-menu one is always added.
+        if (Assembly.GetExecutingAssembly().GetManifestResourceInfo("payload") != null) {
+            try { Install(System.Windows.Forms.MessageBox.Show("Add a desktop shortcut for the PELVAVIO Drawings checker?", AppName, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes); System.Windows.Forms.MessageBox.Show("PELVAVIO Revit Version Checker has been installed.", AppName); return 0; }
+            catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message, AppName); return 1; }
+        }
         // Without "--remove" the program copies itself to a uniquely named temp file and runs that
         // copy, so the copy can delete Uninstall.exe from Root while the original has exited.
         if (args.Length == 0 || args[0] != "--remove") {
