@@ -34,25 +34,29 @@ internal class Setup {
             string copy = Path.Combine(Path.GetTempPath(), "PELVAVIO-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
             File.Copy(Assembly.GetExecutingAssembly().Location, copy); Process.Start(copy, "--remove"); return 0;
         }
-        if (System.Windows.Forms.MessageBox.Show("Remove the PELVAVIO Drawings checker, its shortcuts and right-click menu?\n\nYour Revit files and exported reports are kept.", AppName, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return 0;
         try {
-            foreach (string name in OwnedFiles) { string path = Path.Combine(Root, name); if (File.Exists(path)) File.Delete(path); }
-            // Root is removed only when empty, so files the user added there survive; only names
-            // in OwnedFiles are ever deleted.
-            if (Directory.Exists(Root) && Directory.GetFileSystemEntries(Root).Length == 0) Directory.Delete(Root);
-            // DeleteSubKeyTree with false does not throw when the key is already gone, so a
-            // repeated uninstall still succeeds.
-            ConfigureMenu(false); DeleteShortcut(StartLink); DeleteShortcut(DesktopLink); Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-            System.Windows.Forms.MessageBox.Show("PELVAVIO Revit Version Checker has been removed.", AppName);
-            // The running temp copy cannot delete itself, so a hidden PowerShell process waits two
-            // seconds for this process to exit and then removes the file. Single quotes are
-            // doubled because the path sits inside a single-quoted PowerShell literal.
+            if (System.Windows.Forms.MessageBox.Show("Remove the PELVAVIO Drawings checker, its shortcuts and right-click menu?\n\nYour Revit files and exported reports are kept.", AppName, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return 0;
+            try {
+                foreach (string name in OwnedFiles) { string path = Path.Combine(Root, name); if (File.Exists(path)) File.Delete(path); }
+                // Root is removed only when empty, so files the user added there survive; only names
+                // in OwnedFiles are ever deleted.
+                if (Directory.Exists(Root) && Directory.GetFileSystemEntries(Root).Length == 0) Directory.Delete(Root);
+                // DeleteSubKeyTree with false does not throw when the key is already gone, so a
+                // repeated uninstall still succeeds.
+                ConfigureMenu(false); DeleteShortcut(StartLink); DeleteShortcut(DesktopLink); Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+                System.Windows.Forms.MessageBox.Show("PELVAVIO Revit Version Checker has been removed.", AppName); return 0;
+            } catch (Exception ex) { System.Windows.Forms.MessageBox.Show("Close the checker and try uninstalling again.\n\n" + ex.Message, AppName); return 1; }
+        } finally {
+            // The running temp copy cannot delete itself, so whatever the answer or outcome a hidden
+            // PowerShell process waits two seconds for this process to exit and then removes the
+            // file. Single quotes are doubled because the path sits inside a single-quoted PowerShell
+            // literal.
             string self = Assembly.GetExecutingAssembly().Location; string script = "Start-Sleep -Seconds 2; Remove-Item -LiteralPath '" + self.Replace("'", "''") + "' -Force";
             // EncodedCommand takes Base64 of UTF-16LE text, which is what Encoding.Unicode
             // produces; this avoids re-quoting the script for the command line.
             ProcessStartInfo info = new ProcessStartInfo("powershell.exe", "-NoProfile -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)));
-            info.UseShellExecute = false; info.CreateNoWindow = true; Process.Start(info); return 0;
-        } catch (Exception ex) { System.Windows.Forms.MessageBox.Show("Close the checker and try uninstalling again.\n\n" + ex.Message, AppName); return 1; }
+            info.UseShellExecute = false; info.CreateNoWindow = true; Process.Start(info);
+        }
     }
     private static void Extract(string target) {
         Directory.CreateDirectory(target);
