@@ -36,17 +36,16 @@ internal class Setup {
         }
         try {
             if (System.Windows.Forms.MessageBox.Show("Remove the PELVAVIO Drawings checker, its shortcuts and right-click menu?\n\nYour Revit files and exported reports are kept.", AppName, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return 0;
-            try {
-                foreach (string name in OwnedFiles) { string path = Path.Combine(Root, name); if (File.Exists(path)) File.Delete(path); }
-                // Root is removed only when empty, so files the user added there survive; only names
-                // in OwnedFiles are ever deleted.
-                if (Directory.Exists(Root) && Directory.GetFileSystemEntries(Root).Length == 0) Directory.Delete(Root);
-                // DeleteSubKeyTree with false does not throw when the key is already gone, so a
-                // repeated uninstall still succeeds.
-                ConfigureMenu(false); DeleteShortcut(StartLink); DeleteShortcut(DesktopLink); Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-                System.Windows.Forms.MessageBox.Show("PELVAVIO Revit Version Checker has been removed.", AppName); return 0;
-            } catch (Exception ex) { System.Windows.Forms.MessageBox.Show("Close the checker and try uninstalling again.\n\n" + ex.Message, AppName); return 1; }
-        } finally {
+            foreach (string name in OwnedFiles) { string path = Path.Combine(Root, name); if (File.Exists(path)) File.Delete(path); }
+            // Root is removed only when empty, so files the user added there survive; only names
+            // in OwnedFiles are ever deleted.
+            if (Directory.Exists(Root) && Directory.GetFileSystemEntries(Root).Length == 0) Directory.Delete(Root);
+            // DeleteSubKeyTree with false does not throw when the key is already gone, so a
+            // repeated uninstall still succeeds.
+            ConfigureMenu(false); DeleteShortcut(StartLink); DeleteShortcut(DesktopLink); Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+            System.Windows.Forms.MessageBox.Show("PELVAVIO Revit Version Checker has been removed.", AppName); return 0;
+        } catch (Exception ex) { System.Windows.Forms.MessageBox.Show("Close the checker and try uninstalling again.\n\n" + ex.Message, AppName); return 1; }
+        finally {
             // The running temp copy cannot delete itself, so whatever the answer or outcome a hidden
             // PowerShell process waits two seconds for this process to exit and then removes the
             // file. Single quotes are doubled because the path sits inside a single-quoted PowerShell
