@@ -31,7 +31,7 @@ class Launcher {
             using (Runspace runspace = RunspaceFactory.CreateRunspace(iss))
             {
                 // share our STA thread so UI objects live on the right thread
-                runspace.ApartmentState = System.Threading.ApartmentState.STA;
+                runspace.ApartmentState = ApartmentState.STA;
                 runspace.ThreadOptions = PSThreadOptions.UseCurrentThread;
                 runspace.Open();
 
