@@ -19,7 +19,7 @@ internal class Setup {
         "Read-RevitMetadata.cs", "PELVAVIO Logo.png", "PELVAVIO.ico", "AppInfo.json", "Terms.txt", "Privacy.txt",
         "README.txt", "Uninstall.exe"
     };
-    [DllImport("shell32.dll")] private static extern void SHChangeNotify(uint ev, uint flags, IntPtr one, IntPtr two);
+    [DllImport("shell32.dll")] private static extern void SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2);
     [STAThread] private static int Main(string[] args) {
         System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         // Setup.exe is this file built with the payload: it installs instead. Only the desktop
